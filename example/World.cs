@@ -32,8 +32,8 @@ public sealed class World
         _scene = game.AddComponent<ZNetScene>();
         game.AddComponent<ZoneSystem>();
         game.AddComponent<MessageHud>();
-        game.AddComponent<Hud>();
         game.AddComponent<GameCamera>();
+        new GameObject("_Hud").AddComponent<Hud>();
         DLCMan.instance = new DLCMan();
         Localization.instance = new Localization();
         Localization.instance.m_words["$item_hammer"] = "Hammer";
