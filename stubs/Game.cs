@@ -316,12 +316,10 @@ public class Terminal
 
     public class ConsoleCommand
     {
-        public readonly string m_description;
         public readonly ConsoleEventFailable m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEventFailable action)
         {
-            m_description = description;
             m_action = action;
             commands[command] = this;
         }

@@ -53,7 +53,7 @@ public class JobTests
         Run(world, "bp delete hut", "bp save ../x", "bp load nothere", "bp save hut abc", "bp delete hut");
         Assert.False(File.Exists(file));
         Assert.Null(BlueprintControl.Loaded);
-        Assert.Equal(new[] { "Deleted hut", "A blueprint name can use only the letters a-z, digits, - and _.", "No blueprint named nothere. Use 'bp list' to see them.",
+        Assert.Equal(new[] { "Deleted hut", "A blueprint name can use only the letters A-Z and a-z, digits, - and _.", "No blueprint named nothere. Use 'bp list' to see them.",
             "The radius 'abc' is not a number.", "No blueprint named hut." }, world.Console.m_lines.Skip(7));
     }
 
