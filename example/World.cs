@@ -150,11 +150,14 @@ public sealed class World
         for (int i = 0; i < frames; i++) HostLoop.Frame(FrameSeconds);
     }
 
+    // The mod's preview root, shown or hidden, or null when there is none.
+    public static Transform Preview => Object.FindObjectsOfType<Transform>(true).FirstOrDefault(t => t.name == "PeldeBex.BlueprintPreview");
+
     private void Print()
     {
         foreach (var piece in Object.FindObjectsOfType<Piece>())
             System.Console.WriteLine("[world] piece " + piece.name.Replace("(Clone)", "") + " at " + piece.transform.position + " yaw " + Yaw(piece.transform.rotation) + (piece.IsPlacedByPlayer() ? "" : " (not built by you)"));
-        var root = Object.FindObjectsOfType<Transform>(true).FirstOrDefault(t => t.name == "PeldeBex.BlueprintPreview");
+        var root = Preview;
         System.Console.WriteLine(root == null ? "[world] no preview" : "[world] preview " + (root.gameObject.activeSelf ? "shown" : "hidden") + " at " + root.position + " yaw " + Yaw(root.rotation) + " with " + root.childCount + " ghosts");
         System.Console.WriteLine("[world] inventory: " + string.Join(", ", Player.m_inventory.m_items.GroupBy(i => i.m_shared.m_name).Select(g => Localization.instance.Localize(g.Key) + " " + g.Sum(i => i.m_stack))));
         System.Console.WriteLine(FormattableString.Invariant($"[world] stamina {Player.m_stamina:0}/{Player.m_maxStamina:0}, hammer {Hammer.m_durability:0}/100, build mode {(Player.m_placeMode ? "on" : "off")}, rotation {Player.m_placeRotation * Player.m_placeRotationDegrees} degrees"));

@@ -27,7 +27,6 @@ public class JobTests
     }
 
     private static Piece[] Placed() => Object.FindObjectsOfType<Piece>().Where(p => p.IsPlacedByPlayer()).ToArray();
-    private static Transform Preview() => Object.FindObjectsOfType<Transform>(true).FirstOrDefault(t => t.name == "PeldeBex.BlueprintPreview");
 
     [Fact]
     public void StartRegistersTheBpCommandThatAnswersWithTheUsage()
@@ -63,9 +62,9 @@ public class JobTests
         var world = NewWorld();
         for (int i = 0; i < 30; i++) Run(world, FormattableString.Invariant($"build wood_floor {i % 6} {i / 6 * 0.1f} {i / 6}"));
         Run(world, "bp save big 8", "buildmode on", "aim 20 0 20", "rotate 4", "bp load big");
-        Assert.Equal(25, Preview().childCount);
+        Assert.Equal(25, World.Preview.childCount);
         Run(world, "aim 21 0 20");
-        var root = Preview();
+        var root = World.Preview;
         Assert.Equal(30, root.childCount);
         Assert.True(root.gameObject.activeSelf);
         Assert.Equal(new Vector3(21, 0, 20).ToString(), root.position.ToString());
@@ -78,14 +77,14 @@ public class JobTests
         Run(world, "aim 0 0 0", "buildmode off");
         Assert.False(root.gameObject.activeSelf);
         Run(world, "buildmode on", "bp save again 8");
-        Assert.Same(root, Preview());
+        Assert.Same(root, World.Preview);
         Assert.True(root.gameObject.activeSelf);
         // The ghosts stand on the saved pieces, yet only the 30 real ones are saved.
         Assert.Equal("Saved again: 30 pieces", BlueprintControl.LastMessage);
         Assert.Equal(1f, ZNetScene.instance.GetPrefab("wood_floor").GetComponent<MeshRenderer>().sharedMaterial.GetFloat("_ValueNoise"));
 
         Run(world, "bp clear");
-        Assert.Null(Preview());
+        Assert.Null(World.Preview);
     }
 
     [Fact]
