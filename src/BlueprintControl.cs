@@ -34,7 +34,7 @@ namespace PeldeBex.Blueprints
         private static Blueprint _previewFor;
         private static int _previewBuilt;
         private static int _previewLimit;
-        private static readonly System.Collections.Generic.List<UnityEngine.Material> PreviewMaterials = new System.Collections.Generic.List<UnityEngine.Material>();
+        private static readonly List<UnityEngine.Material> PreviewMaterials = new List<UnityEngine.Material>();
         private static bool _previewBroken;
 
         public static int LastPlaced { get; private set; }
@@ -151,7 +151,7 @@ namespace PeldeBex.Blueprints
                 string path = System.IO.Path.Combine(Folder, BlueprintFormat.FileName(name));
                 temp = path + ".tmp";
                 // UTF-8 without a byte order mark.
-                System.IO.File.WriteAllText(temp, text, new System.Text.UTF8Encoding(false));
+                System.IO.File.WriteAllText(temp, text, new UTF8Encoding(false));
                 // File.Replace needs the target to exist and File.Move needs it to be absent,
                 // hence the two branches.
                 if (System.IO.File.Exists(path)) System.IO.File.Replace(temp, path, null);
@@ -170,7 +170,7 @@ namespace PeldeBex.Blueprints
 
             // Keeps the loaded blueprint in step with the file just written. The new object also
             // makes the preview rebuild.
-            if (_loaded != null && string.Equals(_loaded.Name, name, System.StringComparison.Ordinal)) _loaded = bp;
+            if (_loaded != null && string.Equals(_loaded.Name, name, StringComparison.Ordinal)) _loaded = bp;
             Report("Saved " + name + ": " + pieces.Count + " pieces" + (truncated ? " (limit of " + max + " reached, nearest kept)" : ""), player);
             return pieces.Count;
         }
@@ -279,7 +279,7 @@ namespace PeldeBex.Blueprints
             catch (Exception ex) { Report("Could not delete " + name + ": " + ex.Message); return false; }
 
             // The loaded blueprint is cleared only after the file was really deleted.
-            if (_loaded != null && string.Equals(_loaded.Name, name, System.StringComparison.Ordinal)) Clear();
+            if (_loaded != null && string.Equals(_loaded.Name, name, StringComparison.Ordinal)) Clear();
             Report("Deleted " + name);
             return true;
         }
@@ -322,7 +322,7 @@ namespace PeldeBex.Blueprints
                     if (all.Count == 0) { args.Context?.AddString("No blueprints saved yet. They go in " + Folder); return true; }
                     foreach (var found in all)
                     {
-                        string mark = string.Equals(found.Key, Loaded, System.StringComparison.Ordinal) ? " (loaded)" : "";
+                        string mark = string.Equals(found.Key, Loaded, StringComparison.Ordinal) ? " (loaded)" : "";
                         string size = found.Value >= 0 ? Plural(found.Value) : "unreadable";
                         args.Context?.AddString(found.Key + ": " + size + mark);
                     }
@@ -378,11 +378,11 @@ namespace PeldeBex.Blueprints
         }
 
         // Called when a tick throws.
-        public static void AfterFault(System.Exception ex)
+        public static void AfterFault(Exception ex)
         {
             _hasTarget = false;
             // The cleanup's own failure is swallowed so the fault handler never throws.
-            try { DestroyPreview(); } catch (System.Exception) { }
+            try { DestroyPreview(); } catch (Exception) { }
 
             // Only the first three faults are logged in full.
             if (_faultLines++ < 3) Log.Warning("Blueprint tick failed: " + ex);
@@ -396,7 +396,7 @@ namespace PeldeBex.Blueprints
             {
                 if (MessageHud.instance != null) MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, msg, 0, null, false, true);
             }
-            catch (System.Exception) { }
+            catch (Exception) { }
         }
 
         // ----------------------------------------------------------------
@@ -460,7 +460,7 @@ namespace PeldeBex.Blueprints
             _previewRoot = new UnityEngine.GameObject("PeldeBex.BlueprintPreview");
             _previewFor = _loaded;
             _previewBuilt = 0;
-            _previewLimit = System.Math.Min(_loaded.Pieces.Count, BlueprintMath.ClampPreviewMax(_cfg.PreviewMaxPieces.Value));
+            _previewLimit = Math.Min(_loaded.Pieces.Count, BlueprintMath.ClampPreviewMax(_cfg.PreviewMaxPieces.Value));
         }
 
         private static void DestroyPreview()
@@ -796,7 +796,7 @@ namespace PeldeBex.Blueprints
 
         // Only the requirements that match whether the station is an upgrader; with no
         // station, the non-upgrader ones.
-        private static System.Collections.Generic.IEnumerable<KeyValuePair<string, int>> Requirements(Piece piece, CraftingStation station)
+        private static IEnumerable<KeyValuePair<string, int>> Requirements(Piece piece, CraftingStation station)
         {
             foreach (var resource in piece.m_resources)
             {
