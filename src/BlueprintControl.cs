@@ -195,11 +195,9 @@ namespace PeldeBex.Blueprints
                 int pieces = -1;
                 try
                 {
-                    int count;
-                    string whyNot;
                     // Only the first three lines are read, so listing never reads a whole file.
                     // The header check returns null when the header is good.
-                    if (BlueprintFormat.ParseHeader(System.IO.File.ReadLines(file).Take(3).ToList(), out whyNot, out count) == null) pieces = count;
+                    if (BlueprintFormat.ParseHeader(System.IO.File.ReadLines(file).Take(3).ToList(), out _, out int count) == null) pieces = count;
                 }
                 catch (Exception ex)
                 {
@@ -417,8 +415,7 @@ namespace PeldeBex.Blueprints
             // The rotation in degrees is the step size times the step count; for example, 22.5 × 3
             // gives 67.5.
             float yaw = player.m_placeRotationDegrees * player.m_placeRotation;
-            Piece hover; Heightmap hitHeightmap; UnityEngine.Collider hitCollider;
-            bool found = player.PieceRayTest(out UnityEngine.Vector3 point, out _, out hover, out hitHeightmap, out hitCollider, false);
+            bool found = player.PieceRayTest(out UnityEngine.Vector3 point, out _, out _, out _, out _, false);
 
             _hasTarget = found;
             if (found)
