@@ -15,10 +15,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
-        public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
+        public BepInPlugin(string guid, string name, string version) { }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour

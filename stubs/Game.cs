@@ -71,8 +71,8 @@ public class Player : MonoBehaviour
 
 public class ZSyncAnimation
 {
-    public string m_lastTrigger;
-    public void SetTrigger(string name) { m_lastTrigger = name; }
+    // The stand-in has no body to animate.
+    public void SetTrigger(string name) { }
 }
 
 public class Piece : MonoBehaviour
@@ -287,9 +287,6 @@ public class ZDO
 public class TerrainOp : MonoBehaviour
 {
     public static bool m_forceDisableTerrainOps;
-    // How often an op woke and changed the terrain.
-    public static int s_changes;
-    private void Awake() { if (!m_forceDisableTerrainOps) s_changes++; }
 }
 
 public class Terminal
